@@ -108,7 +108,7 @@ namespace BraraTix
                     e.Hash = p[3];
                     e.PackedSize = long.Parse(p[4], System.Globalization.CultureInfo.InvariantCulture);
                     // Any mode letter other than K means Replace.
-                    e.Mode = (p[5] == "K") ? FileMode2.KeepIfExists : FileMode2.Replace;
+                    e.Mode = (p[5] == "K") ? FileMode2.KeepIfExists : FileMode2.Required;
                     // Rejected paths stop the parse, so an unsafe entry can never reach
                     // Path.Combine(Root, ...).
                     if (!Util.IsSafeRelativePath(e.Path)) throw new Exception("Ruta insegura en manifest: " + e.Path);

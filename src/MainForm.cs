@@ -215,11 +215,12 @@ namespace BraraTix
             if (install)
             {
                 WriteShortcuts(folder);
-                MessageBox.Show(this, Lang.T(IsWine() ? "installdonewine" : "installdone"), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 root = folder;
                 installed = true;
             }
             ShowState();
+            if (install)
+                MessageBox.Show(this, Lang.T(IsWine() ? "installdonewine" : "installdone"), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         // Accesos directos .url (no necesitan COM): el launcher copiado y el juego

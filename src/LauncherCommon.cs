@@ -302,7 +302,7 @@ namespace BraraTix
     public static class Config
     {
         // Clave publica RSA 2048 (e=65537) - la privada no va aqui.
-        public const string PubN = "d36ba25b6ffe7494ae7590400a01e36254f1cc4f56a3749ebe6eb071ac3e028606a9a456a5b8b516e9262136b5735ce6b72e30b3a9fd0966e7466af4622bbcfbc33cad86742b8bd4e7f7e14efb22e19ae63fde1f289a19e22c0b366684237f4f0afd8985775ea5d7828f3d0a1ca190db378c7418352b67be5c18d825f7a9dcd5862d10348e08a2a12952f82d6b84d38a2e76fc7609a4b4eb297105a1b11b08820093b5bb81ebec78d001cd46e3d880de9c352f34ad5d8129457266e7c17ab478c61ff5a7580f5f6aee61512efc932f2674c2d2cdc19f5957670ec1281c775c4354eb4fc6f618d0434cb14671b41e8afc5b349b965509ab30a8d66b9630a6938b";
+        public static readonly string PubN = "d36ba25b6ffe7494ae7590400a01e36254f1cc4f56a3749ebe6eb071ac3e028606a9a456a5b8b516e9262136b5735ce6b72e30b3a9fd0966e7466af4622bbcfbc33cad86742b8bd4e7f7e14efb22e19ae63fde1f289a19e22c0b366684237f4f0afd8985775ea5d7828f3d0a1ca190db378c7418352b67be5c18d825f7a9dcd5862d10348e08a2a12952f82d6b84d38a2e76fc7609a4b4eb297105a1b11b08820093b5bb81ebec78d001cd46e3d880de9c352f34ad5d8129457266e7c17ab478c61ff5a7580f5f6aee61512efc932f2674c2d2cdc19f5957670ec1281c775c4354eb4fc6f618d0434cb14671b41e8afc5b349b965509ab30a8d66b9630a6938b";
         public const string PubE = "10001";
 
         // Orden de preferencia; el cliente prueba hasta que uno funcione y se queda con ese.
@@ -313,6 +313,14 @@ namespace BraraTix
             "https://updates.example/updater/",
             "http://updates.example/updater/"
         };
+
+        // LAUNCHER_URL (unico servidor) y LAUNCHER_PUBN (otra clave publica) reemplazan los de arriba.
+        static Config()
+        {
+            string url = Environment.GetEnvironmentVariable("LAUNCHER_URL");
+            if (!string.IsNullOrEmpty(url)) BaseUrls = new[] { url };
+            PubN = Environment.GetEnvironmentVariable("LAUNCHER_PUBN") ?? PubN;
+        }
 
         public const string LauncherExeName = "BraraTix Launcher.exe";
         public const string CacheName = "BraraTixLauncher.cache";

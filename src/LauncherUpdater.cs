@@ -446,6 +446,7 @@ namespace BraraTix
             // workers never share it unless two entries have the same hash.
             string part = Path.Combine(TmpDir, hash + ".part");
             Exception lastErr = null;
+            long counted = 0;  // bytes de este archivo ya sumados al progreso en esta llamada
             for (int attempt = 0; attempt < 4; attempt++)
             {
                 if (Cancel) throw new OperationCanceledException();
@@ -468,9 +469,9 @@ namespace BraraTix
                         {
                             bool resumed = resp.StatusCode == HttpStatusCode.PartialContent;
                             // A server that ignores Range sends the whole file, so the bytes
-                            // already counted are subtracted and the part file is overwritten from
+                            // counted so far are subtracted and the part file is overwritten from
                             // the start.
-                            if (have > 0 && !resumed) { if (progress != null) progress(-have); have = 0; }
+                            if (have > 0 && !resumed) { if (progress != null) progress(-counted); counted = 0; have = 0; }
                             using (var rs = resp.GetResponseStream())
                             using (var fs = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create,
                                        FileAccess.Write, FileShare.None, 1 << 16))
@@ -482,6 +483,7 @@ namespace BraraTix
                                     if (Cancel) throw new OperationCanceledException();
                                     fs.Write(buf, 0, n);
                                     if (progress != null) progress(n);
+                                    counted += n;
                                 }
                             }
                         }
@@ -494,30 +496,37 @@ namespace BraraTix
                     string dh;
                     using (var sha = new SHA256Managed())
                     {
-                        using (var fin = new FileStream(part, FileMode.Open, FileAccess.Read))
-                        using (var gz = new GZipStream(fin, CompressionMode.Decompress))
-                        using (var fout = new FileStream(decompressed, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
+                        try
                         {
-                            var buf = new byte[1 << 16];
-                            int n;
-                            while ((n = gz.Read(buf, 0, buf.Length)) > 0)
+                            using (var fin = new FileStream(part, FileMode.Open, FileAccess.Read))
+                            using (var gz = new GZipStream(fin, CompressionMode.Decompress))
+                            using (var fout = new FileStream(decompressed, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
                             {
-                                sha.TransformBlock(buf, 0, n, null, 0);
-                                fout.Write(buf, 0, n);
+                                var buf = new byte[1 << 16];
+                                int n;
+                                while ((n = gz.Read(buf, 0, buf.Length)) > 0)
+                                {
+                                    sha.TransformBlock(buf, 0, n, null, 0);
+                                    fout.Write(buf, 0, n);
+                                }
+                                sha.TransformFinalBlock(buf, 0, 0);
                             }
-                            sha.TransformFinalBlock(buf, 0, 0);
+                            dh = Util.Hex(sha.Hash);
                         }
-                        dh = Util.Hex(sha.Hash);
+                        // gzip no valido (Mono da IOException de System.IO.Compression): como un hash distinto
+                        catch (Exception ex) when (ex is InvalidDataException || ex.TargetSite != null
+                            && ex.TargetSite.DeclaringType.Namespace == typeof(GZipStream).Namespace) { dh = null; }
                     }
-                    // A hash mismatch throws away the part file, since keeping it would fail the
-                    // same way on every retry.
+                    // A hash mismatch or invalid gzip throws away the part file, since keeping it
+                    // would fail the same way on every retry.
                     if (!string.Equals(dh, hash, StringComparison.OrdinalIgnoreCase))
                     {
                         try { File.Delete(decompressed); } catch { }
                         try { File.Delete(part); } catch { }
                         // Undoes this file's progress so the bar does not pass the total when the
                         // retry downloads it again.
-                        if (progress != null) progress(-packedSize);
+                        if (progress != null) progress(-counted);
+                        counted = 0;
                         throw new Exception(Lang.T("corrupt"));
                     }
                     try

@@ -185,6 +185,9 @@ namespace BraraTix.Tests
             byte[] part = new byte[half];
             Array.Copy(packed, part, half);
             Put(root, Config.TmpDirName + "\\" + a.Hash + ".part", part);
+            // un .part completo que no es gzip se descarta y se baja de nuevo
+            ManifestEntry exe = m.Files.Find(e => e.Path == @"system\L2.exe");
+            Put(root, Config.TmpDirName + "\\" + exe.Hash + ".part", Bytes((int)exe.PackedSize));
             byte[] served = (byte[])packed.Clone();
             Array.Clear(served, 0, half);
             File.WriteAllBytes(pak, served);
@@ -199,6 +202,7 @@ namespace BraraTix.Tests
             Assert.Contains(@"data\b.dat: " + Lang.T("corrupt"), r.Message);
             Assert.Equal(a.Size, new FileInfo(Path.Combine(root, Util.Local(a.Path))).Length);
             Assert.Equal(a.Hash, Util.Sha256File(Path.Combine(root, Util.Local(a.Path)), null));
+            Assert.Equal(exe.Hash, Util.Sha256File(Path.Combine(root, Util.Local(exe.Path)), null));
         }
 
         [Fact]

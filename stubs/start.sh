@@ -10,7 +10,7 @@ work=$here/work
 dotnet build "$here/UpdateServer" -v q -nologo
 dotnet build "$here/Game" -v q -nologo
 server=$here/UpdateServer/bin/Debug/net48/UpdateServer.exe
-launcher="$here/../src/bin/Debug/net48/BraraTix Launcher.exe"
+launcher="$(cd "$here/.." && pwd)/src/bin/Debug/net48/BraraTix Launcher.exe"
 if [ ! -f "$work/site/manifest.txt" ]; then
   mkdir -p "$work/game/system" "$work/site"
   cp "$here/Game/bin/Debug/net48/L2.exe" "$work/game/system/L2.exe"

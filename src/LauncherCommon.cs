@@ -30,7 +30,7 @@ namespace BraraTix
         /// </summary>
         public long PackedSize;   // tamano del .pak en el CDN
         // KeepIfExists: si el archivo ya existe se respeta (no se sobrescribe).
-        public FileMode2 Mode;
+        public EntryMode Mode;
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ namespace BraraTix
             foreach (var f in Files)
                 sb.Append("F|").Append(f.Path).Append('|')
                   .Append(f.Size).Append('|').Append(f.Hash).Append('|')
-                  .Append(f.PackedSize).Append('|').Append(f.Mode == FileMode2.KeepIfExists ? "K" : "R").Append('\n');
+                  .Append(f.PackedSize).Append('|').Append(f.Mode == EntryMode.KeepIfExists ? "K" : "R").Append('\n');
             foreach (var d in Deletes)
                 sb.Append("D|").Append(d).Append('\n');
             return sb.ToString();
@@ -107,8 +107,8 @@ namespace BraraTix
                     e.Size = long.Parse(p[2], System.Globalization.CultureInfo.InvariantCulture);
                     e.Hash = p[3];
                     e.PackedSize = long.Parse(p[4], System.Globalization.CultureInfo.InvariantCulture);
-                    // Any mode letter other than K means Replace.
-                    e.Mode = (p[5] == "K") ? FileMode2.KeepIfExists : FileMode2.Required;
+                    // Any mode letter other than K means Required.
+                    e.Mode = (p[5] == "K") ? EntryMode.KeepIfExists : EntryMode.Required;
                     // Rejected paths stop the parse, so an unsafe entry can never reach
                     // Path.Combine(Root, ...).
                     if (!Util.IsSafeRelativePath(e.Path)) throw new Exception("Ruta insegura en manifest: " + e.Path);

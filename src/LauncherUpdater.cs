@@ -259,7 +259,7 @@ namespace BraraTix
                     string local = Path.Combine(Root, Util.Local(e.Path));
                     if (!File.Exists(local)) { need.Add(e); continue; }
                     // KeepIfExists files are checked only for existence, never by size or hash.
-                    if (e.Mode == FileMode2.KeepIfExists)
+                    if (e.Mode == EntryMode.KeepIfExists)
                         continue; // archivo de configuracion: si ya esta, no se toca
                     var fi = new FileInfo(local);
                     // A size mismatch needs no hashing, which is the cheap first check.

@@ -53,7 +53,7 @@ namespace BraraTix
 
     enum BtnKind { Normal, Main, Small, Account, Social }
 
-    public enum FileMode2 { Required, KeepIfExists }
+    public enum EntryMode { Required, KeepIfExists }
 
     static class Links
     {

@@ -34,8 +34,8 @@ namespace BraraTix.Tests
             Manifest m = Manifest.Parse(Sample);
             Assert.Equal("7", m.Version);
             Assert.Equal(8, m.LauncherPacked);
-            Assert.Equal(FileMode2.Required, m.Files[0].Mode);
-            Assert.Equal(FileMode2.KeepIfExists, m.Files[1].Mode);
+            Assert.Equal(EntryMode.Required, m.Files[0].Mode);
+            Assert.Equal(EntryMode.KeepIfExists, m.Files[1].Mode);
             Assert.Equal(60, m.Files[0].PackedSize);
             Assert.Equal(new[] { @"old\gone.dat" }, m.Deletes);
             Assert.Equal(Sample, m.Serialize());

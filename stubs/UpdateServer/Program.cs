@@ -45,7 +45,7 @@ namespace UpdateServer
             foreach (string f in files)
             {
                 var e = new ManifestEntry { Path = Util.Portable(f.Substring(full.Length)), Size = new FileInfo(f).Length };
-                e.Mode = e.Path.EndsWith(".ini", StringComparison.OrdinalIgnoreCase) ? FileMode2.KeepIfExists : FileMode2.Required;
+                e.Mode = e.Path.EndsWith(".ini", StringComparison.OrdinalIgnoreCase) ? EntryMode.KeepIfExists : EntryMode.Required;
                 e.PackedSize = Pack(f, siteDir, out e.Hash);
                 m.Files.Add(e);
             }

@@ -318,9 +318,9 @@ namespace BraraTix
                     var dri = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(Root)));
                     // Example: 500 MB of final files plus a 200 MB largest .pak plus 64 MB spare
                     // means about 764 MB must be free.
-                    long need2 = needBytes + maxFile + (64L << 20);
-                    if (dri.AvailableFreeSpace < need2)
-                        throw new Exception(string.Format(Lang.T("nospace"), Fmt.MB(need2)));
+                    long spaceNeeded = needBytes + maxFile + (64L << 20);
+                    if (dri.AvailableFreeSpace < spaceNeeded)
+                        throw new Exception(string.Format(Lang.T("nospace"), Fmt.MB(spaceNeeded)));
                 }
                 catch (ArgumentException) { }
                 OnStatus(string.Format(Lang.T("downloading"), need.Count, Fmt.MB(dlTotal)));
@@ -412,10 +412,10 @@ namespace BraraTix
         {
             try
             {
-                string reg = Path.Combine(root, GameFileName);
-                if (File.Exists(reg))
+                string file = Path.Combine(root, GameFileName);
+                if (File.Exists(file))
                 {
-                    string rel = File.ReadAllText(reg, Encoding.UTF8).Trim();
+                    string rel = File.ReadAllText(file, Encoding.UTF8).Trim();
                     // The game file is checked again with IsSafeRelativePath before use, and falls
                     // back to KnownGameExes when it is missing, invalid or points at a missing
                     // file.

@@ -229,7 +229,7 @@ namespace BraraTix
                         DownloadTo(manifest.LauncherHash, manifest.LauncherPacked, manifest.LauncherSize, newExe, null);
                         // El exe en ejecucion NO se puede borrar, pero SI se puede renombrar en NTFS:
                         // se renombra el actual a .old, se mueve el nuevo a su sitio y se relanza.
-                        WriteSwapScript(me, newExe);
+                        SwapAndRelaunch(me, newExe);
                         res.Ok = true; res.RestartForSelfUpdate = true;
                         return res;
                     }
@@ -557,7 +557,7 @@ namespace BraraTix
 
         // ------------------------------------------------- auto-actualizacion
 
-        static void WriteSwapScript(string exe, string newExe)
+        static void SwapAndRelaunch(string exe, string newExe)
         {
             // 1) renombrar el exe actual (en marcha) a .old, EN EL MISMO ORDEN:
             string oldPath = exe + ".old";

@@ -9,7 +9,7 @@ namespace BraraTix
         /// <summary>
         /// Area where the button is drawn.
         /// </summary>
-        public Rectangle R;
+        public Rectangle Bounds;
         public string Text;
         public bool Primary;
         /// <summary>

@@ -50,10 +50,10 @@ namespace BraraTix
             BackColor = Back;
             DoubleBuffered = true;
 
-            mainBtn = Add(new Btn { R = new Rectangle(530, 382, 200, 56), Kind = BtnKind.Main, Primary = true, Click = MainClick });
-            repairBtn = Add(new Btn { R = new Rectangle(30, 398, 130, 30), Kind = BtnKind.Small, Text = Lang.T("repair"), Click = RepairClick });
-            folderBtn = Add(new Btn { R = new Rectangle(170, 398, 150, 30), Kind = BtnKind.Small, Text = Lang.T("openfolder"), Click = delegate { Open(root); } });
-            Add(new Btn { R = new Rectangle(560, 80, 170, 36), Kind = BtnKind.Account, Text = Lang.T("createacc"), Tip = Lang.T("tipweb"), Click = delegate { Open(Links.Register); } });
+            mainBtn = Add(new Btn { Bounds = new Rectangle(530, 382, 200, 56), Kind = BtnKind.Main, Primary = true, Click = MainClick });
+            repairBtn = Add(new Btn { Bounds = new Rectangle(30, 398, 130, 30), Kind = BtnKind.Small, Text = Lang.T("repair"), Click = RepairClick });
+            folderBtn = Add(new Btn { Bounds = new Rectangle(170, 398, 150, 30), Kind = BtnKind.Small, Text = Lang.T("openfolder"), Click = delegate { Open(root); } });
+            Add(new Btn { Bounds = new Rectangle(560, 80, 170, 36), Kind = BtnKind.Account, Text = Lang.T("createacc"), Tip = Lang.T("tipweb"), Click = delegate { Open(Links.Register); } });
             AddSocial(0, "IG", "Instagram", Links.Instagram);
             AddSocial(1, "FB", "Facebook", Links.Facebook);
             AddSocial(2, "YT", "YouTube", Links.YouTube);
@@ -71,7 +71,7 @@ namespace BraraTix
 
         void AddSocial(int i, string text, string name, string url)
         {
-            Add(new Btn { R = new Rectangle(562 + i * 44, 24, 36, 36), Kind = BtnKind.Social, Text = text, Tip = name, Click = delegate { Open(url); } });
+            Add(new Btn { Bounds = new Rectangle(562 + i * 44, 24, 36, 36), Kind = BtnKind.Social, Text = text, Tip = name, Click = delegate { Open(url); } });
         }
 
         // Estado instalado / no instalado: texto del boton principal y botones visibles
@@ -336,7 +336,7 @@ namespace BraraTix
         Btn At(Point p)
         {
             foreach (Btn b in buttons)
-                if (b.Visible && b.R.Contains(p)) return b;
+                if (b.Visible && b.Bounds.Contains(p)) return b;
             return null;
         }
 
@@ -378,7 +378,7 @@ namespace BraraTix
             pressed = null;
             b.Down = false;
             Invalidate();
-            if (b.Visible && b.Enabled && b.R.Contains(e.Location) && b.Click != null) b.Click();
+            if (b.Visible && b.Enabled && b.Bounds.Contains(e.Location) && b.Click != null) b.Click();
         }
 
         // ------------------------------------------------------------ dibujo
@@ -428,13 +428,13 @@ namespace BraraTix
             else if (b.Hover) fill = ControlPaint.Light(fill, 0.4f);
             using (var br = new SolidBrush(fill))
             {
-                if (b.Kind == BtnKind.Social) g.FillEllipse(br, b.R);
-                else g.FillRectangle(br, b.R);
+                if (b.Kind == BtnKind.Social) g.FillEllipse(br, b.Bounds);
+                else g.FillRectangle(br, b.Bounds);
             }
             if (border != Color.Empty)
                 using (var pen = new Pen(border, 2f))
-                    g.DrawRectangle(pen, b.R);
-            TextRenderer.DrawText(g, b.Text, font, b.R, fore,
+                    g.DrawRectangle(pen, b.Bounds);
+            TextRenderer.DrawText(g, b.Text, font, b.Bounds, fore,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
         }
     }

@@ -36,7 +36,7 @@ namespace BraraTix
             string[] v;
             // An unknown key returns the key itself instead of throwing, so a typo shows up on
             // screen as the raw key.
-            if (!S.TryGetValue(key, out v)) return key; // faltaba la clave: nunca debe pasar
+            if (!Texts.TryGetValue(key, out v)) return key; // faltaba la clave: nunca debe pasar
             // The column order is fixed: 0 is Spanish, 1 is Portuguese, 2 is English. Any other
             // value of lang reads column 0.
             return v[lang == "pt" ? 1 : (lang == "en" ? 2 : 0)];
@@ -49,7 +49,7 @@ namespace BraraTix
         /// fit whichever language is active. A duplicate key makes the initializer throw when Lang
         /// is first used.
         /// </summary>
-        private static readonly Dictionary<string, string[]> S = new Dictionary<string, string[]>
+        private static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]>
         {
             // Botones y barra
             {"play", new[]{"JUGAR","JOGAR","PLAY"}},
